@@ -5,7 +5,7 @@ using Avalonia.Media;
 namespace TMAnalyzer.Views.TimingTable.Avalonia;
 
 /// <summary>
-/// Cell fill: <c>netto / referenceNetto / 2</c>, clamped to <c>[-1, 1]</c>,
+/// Cell fill: <c>(netto - referenceNetto) / referenceNetto / 2</c>, clamped to <c>[-1, 1]</c>,
 /// shaped by <c>Math.Pow</c>, mapped blue → green → red.
 /// </summary>
 internal static class ColorGradient {
@@ -14,7 +14,7 @@ internal static class ColorGradient {
             return Colors.Black;
 
         // Values outside [-1, 1] are clamped first, so Math.Pow only sees a base in [0, 1]; a
-        // netto of three times the reference gives 1.5 and draws as full red.
+        // netto of four times the reference gives 1.5 and draws as full red.
         percent = Math.Clamp(percent, -1, 1);
         if (percent < 0)
             percent = Math.Pow(1 + percent, pow) - 1;

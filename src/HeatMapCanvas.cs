@@ -114,7 +114,7 @@ public sealed class HeatMapCanvas : Control {
                 // than dividing by it.
                 var percent = double.IsNaN(reference) || reference <= 0
                     ? double.NaN
-                    : cell.Netto / reference / 2;
+                    : (cell.Netto - reference) / reference / 2;
                 var color = ColorGradient.BlueToRed(percent, pow);
                 // One brush per distinct colour per frame, so many equal cells share a single
                 // SolidColorBrush.
