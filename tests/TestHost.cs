@@ -49,17 +49,17 @@ public sealed class TestHost : IViewHost
     public static Measurement Csv(params string[] lines) => MeasurementFile.Parse(lines, statistics: false);
 
     /// <summary>
-    /// 20 ms hyperperiods: task 1 "Slow" (10 ms, netto 2 and 3), task 2 "Fast" (5 ms, netto 1 to 4),
+    /// 20 hyperperiods of 20 ms: task 1 "Slow" (10 ms, netto 2 and 3), task 2 "Fast" (5 ms, netto 1 to 4),
     /// task 3 an empty slot.
     /// </summary>
-    public static Measurement Sample(int hyperperiods = 20) => Csv(new[] { "hyperperiod,20", "task,1,Slow,10", "task,2,Fast,5", "task,3" }
-        .Concat(Enumerable.Range(0, hyperperiods * 4).Select(k => $"act,{k / 4},2,{k * 5},{k * 5 + 1},{k % 4 + 1}"))
-        .Concat(Enumerable.Range(0, hyperperiods * 2).Select(k => $"act,{k / 2},1,{k * 10},{k * 10 + 3},{k % 2 + 2}")).ToArray());
+    public static Measurement Sample() => Csv(new[] { "hyperperiod,20", "task,1,Slow,10", "task,2,Fast,5", "task,3" }
+        .Concat(Enumerable.Range(0, 20 * 4).Select(k => $"act,{k / 4},2,{k * 5},{k * 5 + 1},{k % 4 + 1}"))
+        .Concat(Enumerable.Range(0, 20 * 2).Select(k => $"act,{k / 2},1,{k * 10},{k * 10 + 3},{k % 2 + 2}")).ToArray());
 
     /// <summary>The plug-in's view for this host in a shown window, once its first build is done.</summary>
-    public async Task<(Window Window, TimingTableView View, TimingTableViewModel Vm)> Show(TimingTableViewPlugin? plugin = null)
+    public async Task<(Window Window, TimingTableView View, TimingTableViewModel Vm)> Show()
     {
-        var view = (TimingTableView)(plugin ?? new TimingTableViewPlugin()).CreateView(this);
+        var view = (TimingTableView)new TimingTableViewPlugin().CreateView(this);
         var window = new Window { Width = 800, Height = 600, Content = view };
         window.Show();
         var vm = (TimingTableViewModel)view.DataContext!;
