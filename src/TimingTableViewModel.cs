@@ -112,6 +112,9 @@ public partial class TimingTableViewModel : ObservableObject
         RefreshTasks();
         // The host raises no separate notification for this derived property.
         OnPropertyChanged(nameof(HasMeasurement));
+        // A task equal to the selected one (same id and name) leaves SelectedTask unchanged, so the
+        // new measurement is asked for here.
+        RequestRebuild();
     }
 
     private void RefreshTasks()
@@ -142,8 +145,8 @@ public partial class TimingTableViewModel : ObservableObject
         }
 
         // Priority: the previously selected id if it still exists, then the task with the most
-        // activations per hyperperiod, then the first task. Setting this triggers a rebuild
-        // through OnSelectedTaskChanged.
+        // activations per hyperperiod, then the first task. A changed selection triggers a
+        // rebuild through OnSelectedTaskChanged.
         SelectedTask = Tasks.FirstOrDefault(t => t.Id == keep) ?? busiest ?? Tasks.FirstOrDefault();
         if (SelectedTask == null)
         {
@@ -171,6 +174,8 @@ public partial class TimingTableViewModel : ObservableObject
 
         if (m == null || task == null || m.Length == 0)
         {
+            // A running build that this one supersedes leaves the busy state to it.
+            IsBusy = false;
             Snapshot = TimingTableSnapshot.Empty;
             return;
         }

@@ -113,6 +113,14 @@ public class PluginTests
         window.Content = view;
         await TestHost.Settle(vm);
         Assert.Equal(3, vm.Snapshot.CurrentHyperperiod);
+
+        // Without a task selector that clears the selection on a reload, a new measurement whose
+        // tasks equal the old ones is shown too.
+        var alone = new TimingTableViewModel(host);
+        alone.Activate();
+        host.Load(TestHost.Csv("hyperperiod,20", "task,1,Slow,10", "task,2,Fast,5", "act,3,2,60,61,9"));
+        await TestHost.Settle(alone);
+        Assert.Equal(9, alone.Snapshot.Blocks.Single().Cells[0].Netto);
     }
 
     [AvaloniaFact]
