@@ -119,11 +119,12 @@ public class HeatMapTests
             canvas.ContextMenu.Close();
         }
 
-        // The misses are on the hyperperiod labels: only drawn content takes the pointer.
-        DoubleClick(at(88, 13));
+        // The misses are on the hyperperiod labels: only drawn content takes the pointer. They come
+        // first, so the hits' clicks don't drift past the double-click time while code is compiled.
         DoubleClick(at(63, 13));
-        ContextMenu(at(99, 28));
+        DoubleClick(at(88, 13));
         ContextMenu(at(63, 28));
+        ContextMenu(at(99, 28));
         Assert.Equal(new[] { "0 7 10-11", "1 7 60-61.5" }, host.Gantt);
     }
 }

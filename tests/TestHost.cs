@@ -15,6 +15,8 @@ using TMAnalyzer.Model.Measurements;
 using TMAnalyzer.Views.TimingTable.Avalonia;
 
 [assembly: Avalonia.Headless.AvaloniaTestApplication(typeof(TimingTableTests.TestHost))]
+// The tests share one UI thread; run in parallel, they interleave at every await and delay each other.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
 
 namespace TimingTableTests;
 
