@@ -109,12 +109,13 @@ public partial class TimingTableViewModel : ObservableObject
 
     private void OnMeasurementChanged()
     {
+        var selected = SelectedTask;
         RefreshTasks();
         // The host raises no separate notification for this derived property.
         OnPropertyChanged(nameof(HasMeasurement));
-        // A task equal to the selected one (same id and name) leaves SelectedTask unchanged, so the
-        // new measurement is asked for here.
-        RequestRebuild();
+        // A task equal to the selected one (same id and name) leaves SelectedTask unchanged and so
+        // starts no rebuild of its own; a changed selection has started one already.
+        if (ReferenceEquals(selected, SelectedTask)) RequestRebuild();
     }
 
     private void RefreshTasks()
