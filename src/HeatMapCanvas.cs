@@ -4,11 +4,7 @@ using System.Linq;
 
 using Avalonia;
 using Avalonia.Controls;
-using Avalonia.Layout;
 using Avalonia.Media;
-using Avalonia.Metadata;
-
-using CommunityToolkit.Mvvm.ComponentModel;
 
 namespace TMAnalyzer.Views.TimingTable.Avalonia;
 

@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 
-using Avalonia.Media;
-
 namespace TMAnalyzer.Views.TimingTable.Avalonia;
 
 /// <summary>One job activation, reduced to what the heat map needs.</summary>
