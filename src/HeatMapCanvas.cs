@@ -124,7 +124,7 @@ public sealed class HeatMapCanvas : Control {
                 var rows = RowsOf(block);
                 // Drawn 2 pixels outside the cell area; the trailing 1 pixel padding of the last
                 // column and row is excluded from the outline.
-                var rect = new Rect(Inset + LabelWidth - 2, top - 2, columns * step - 1 + 4, rows * step - 1 + 4);
+                var rect = new Rect(Inset + LabelWidth - 2, top - 2, columns * step - Padding + 4, rows * step - Padding + 4);
                 ctx.DrawRectangle(new Pen(Brushes.DimGray, 1), rect);
             }
 
