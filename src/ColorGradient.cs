@@ -19,7 +19,7 @@ internal static class ColorGradient {
         if (percent < 0)
             percent = Math.Pow(1 + percent, pow) - 1;
         else
-            percent = -1 * (Math.Pow(1 - percent, pow) - 1);
+            percent = 1 - Math.Pow(1 - percent, pow);
 
         // Each channel is a tent peaking at 1.5 and clipped by Channel, so 0 gives r 0.5, g about
         // 1.46, b 0.5: green with some grey.
